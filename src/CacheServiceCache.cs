@@ -59,9 +59,9 @@ public class CacheServiceCache : IDisposable
         if (cacheServiceOptions != null)
             CacheServiceOptions = cacheServiceOptions;
         // Suggested ConcurrentDictionary initial capacity starting point.
-        var suggestedStartingCapacity = CacheServiceOptions.MaxItemCount;
+        var suggestedStartingCapacity = 0;
         // The capacity is padded by 30% and rounded up to a prime. For example, a MaxItemCount of
-        // 1000 gives 1300, then 1301. A limit of zero or less is used as given.
+        // 1000 gives 1300, then 1301. A limit of zero or less starts at zero.
         if (this.CacheServiceOptions.MaxItemCount > 0)
             suggestedStartingCapacity = NextPrime((int) (this.CacheServiceOptions.MaxItemCount * 1.3));
         // The concurrency level is twice the processor count, so concurrent writers contend on
@@ -176,7 +176,7 @@ public class CacheServiceCache : IDisposable
 
             return default;
         }
-        catch (InvalidCastException)
+        catch (Exception e) when (e is InvalidCastException or NullReferenceException)
         {
             return default;
         }
