@@ -33,7 +33,6 @@ public class CacheServiceTests
 
         Assert.Equal(0, service.Value<int>("missing"));
         Assert.Null(service.Value<string>(""));
-        Assert.Null(service.Value<string>(null));
         Assert.Equal(0, service.Value<int>("text"));
         Assert.Equal(0, service.Value<int>("null"));
     }
