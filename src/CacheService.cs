@@ -56,8 +56,13 @@ public class CacheService : ICacheService
             // group.
             key = key?.ToLower();
             // An unknown group returns a new store that is not registered, so anything written to
-            // it is not kept in the service.
-            if (!Cache.ContainsKey(key)) return new CacheServiceCache();
+            // it is not kept in the service. Nothing would dispose it, so its sweep is stopped here.
+            if (!Cache.ContainsKey(key))
+            {
+                var unregistered = new CacheServiceCache();
+                unregistered.Dispose();
+                return unregistered;
+            }
             return Cache[key];
         }
     }
@@ -88,7 +93,10 @@ public class CacheService : ICacheService
                 }
                 else if (!Cache.ContainsKey(group))
                 {
-                    if (Cache.TryAdd(group, new CacheServiceCache(cacheServiceOptions))) success = true;
+                    // A store that loses the race to another thread is disposed, so its sweep stops.
+                    var cache = new CacheServiceCache(cacheServiceOptions);
+                    if (Cache.TryAdd(group, cache)) success = true;
+                    else cache.Dispose();
                 }
                 else
                 {
@@ -125,9 +133,12 @@ public class CacheService : ICacheService
         {
             if (Cache.ContainsKey(group))
             {
-                // The store that is removed is not disposed, so its sweep task keeps running.
-                if (Cache.TryRemove(group, out _))
+                // The store that is removed is disposed, so its sweep task stops.
+                if (Cache.TryRemove(group, out var removed))
+                {
+                    removed.Dispose();
                     success = true;
+                }
             }
             else
             {

@@ -1,11 +1,16 @@
 using System;
 using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Threading;
 using Xunit;
 
 namespace Halide;
 
 public class CacheServiceTests
 {
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static WeakReference UnknownGroup(CacheService service) => new(service["unknown"]);
+
     [Fact]
     public void StoresAndReadsInTheBaseGroup()
     {
@@ -119,6 +124,14 @@ public class CacheServiceTests
         service["unknown"].AddPermanent("key", 1);
         Assert.False(service["unknown"].Exists("key"));
         Assert.Single(service.Cache);
+        // Its sweep is stopped, so nothing keeps the store alive.
+        var unknown = UnknownGroup(service);
+        for (var i = 0; i < 100 && unknown.IsAlive; i++)
+        {
+            GC.Collect();
+            Thread.Sleep(50);
+        }
+        Assert.False(unknown.IsAlive);
 
         Assert.True(service.DeleteCacheGroup("missing"));
         Assert.False(service.DeleteCacheGroup(baseGroup));
