@@ -212,7 +212,7 @@ public class CacheServiceCache : IDisposable
                 }
                 catch (Exception ex)
                 {
-                    await SysOut.WriteLineAsync("Halide => ICacheService Garbage Collector Exception => " + ex.Message);
+                    await Console.Out.WriteLineAsync("Halide => ICacheService Garbage Collector Exception => " + ex.Message);
                 }
         }, _jobTokenSource.Token);
     }
