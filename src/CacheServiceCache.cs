@@ -62,8 +62,8 @@ public class CacheServiceCache : IDisposable
         var suggestedStartingCapacity = 0;
         // The capacity is padded by 30% and rounded up to a prime. For example, a MaxItemCount of
         // 1000 gives 1300, then 1301. A limit of zero or less starts at zero.
-        if (this.CacheServiceOptions.MaxItemCount > 0)
-            suggestedStartingCapacity = NextPrime((int) (this.CacheServiceOptions.MaxItemCount * 1.3));
+        if (CacheServiceOptions.MaxItemCount > 0)
+            suggestedStartingCapacity = NextPrime((int) (CacheServiceOptions.MaxItemCount * 1.3));
         // The concurrency level is twice the processor count, so concurrent writers contend on
         // fewer locks.
         Cache = new ConcurrentDictionary<string, CacheServiceCacheItem>(Environment.ProcessorCount * 2, suggestedStartingCapacity);
@@ -132,7 +132,7 @@ public class CacheServiceCache : IDisposable
             var itemsToDelete = new List<string>();
             // The matches are collected first and deleted afterwards, so the dictionary is not
             // changed while the filter is running over it.
-            foreach (var (key, _) in Cache.Where(c => c.Key.ToString().StartsWith(keyPrefix)))
+            foreach (var (key, _) in Cache.Where(c => c.Key.StartsWith(keyPrefix)))
                 itemsToDelete.Add(key);
 
             foreach (var key in itemsToDelete)
