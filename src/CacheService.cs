@@ -12,7 +12,7 @@ public interface ICacheService
     CacheServiceCache BaseCache { get; }
     long Count { get; }
     int MaxItemCount { get; }
-    CacheServiceCache this[string key] { get; }
+    CacheServiceCache this[string group] { get; }
     bool AddCacheGroup(string group);
     bool AddCacheGroup(string group, CacheServiceOptions cacheServiceOptions);
     bool DeleteCacheGroup(string group);
@@ -48,22 +48,22 @@ public class CacheService : ICacheService
     public long Count => BaseCache?.Count ?? 0;
     public int MaxItemCount => BaseCache?.MaxItemCount ?? 0;
 
-    public CacheServiceCache this[string key]
+    public CacheServiceCache this[string group]
     {
         get
         {
             // Group names are compared in lower case, so "Users" and "users" refer to the same
             // group.
-            key = key?.ToLower();
+            group = group?.ToLower();
             // An unknown group returns a new store that is not registered, so anything written to
             // it is not kept in the service. Nothing would dispose it, so its sweep is stopped here.
-            if (!Cache.ContainsKey(key))
+            if (!Cache.ContainsKey(group))
             {
                 var unregistered = new CacheServiceCache();
                 unregistered.Dispose();
                 return unregistered;
             }
-            return Cache[key];
+            return Cache[group];
         }
     }
 
